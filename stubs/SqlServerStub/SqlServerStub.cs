@@ -183,18 +183,18 @@ namespace Stubs
             {
                 throw new NotSupportedException("only sp_executesql is served");
             }
-            r.ReadUInt16();
+            r.ReadUInt16(); // option flags
             string statement = null;
             parameters = new List<SqliteParameter>();
             for (int i = 0; r.BaseStream.Position < message.Length; i++)
             {
                 string name = Encoding.Unicode.GetString(r.ReadBytes(2 * r.ReadByte()));
-                r.ReadByte();
+                r.ReadByte(); // status flags
                 if (r.ReadByte() != 0xE7)
                 {
                     throw new NotSupportedException("only nvarchar parameters are served");
                 }
-                r.ReadBytes(7);
+                r.ReadBytes(7); // max length and collation
                 int length = r.ReadUInt16();
                 string value = length == 0xFFFF ? null : Encoding.Unicode.GetString(r.ReadBytes(length));
                 if (i == 0)
