@@ -18,6 +18,7 @@ namespace Stubs
 {
     public class SqlServerStub
     {
+        const string ServerName = "SqlServerStub";
         static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         static readonly Regex SelectTop = new Regex(@"^\s*select\s+top\s+(\d+)\s+(.*?)[\s;]*$",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -147,12 +148,11 @@ namespace Stubs
                 w.Write((byte)5);
                 w.Write(Collation);
                 w.Write((byte)0);
-                const string name = "SqlServerStub";
                 w.Write((byte)0xAD);
-                w.Write((ushort)(10 + 2 * name.Length));
+                w.Write((ushort)(10 + 2 * ServerName.Length));
                 w.Write((byte)1);
                 w.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 });
-                BVarChar(w, name);
+                BVarChar(w, ServerName);
                 w.Write(new byte[] { 1, 0, 0, 0 });
                 Done(w, 0xFD, 0, 0, 0);
             }
@@ -275,15 +275,14 @@ namespace Stubs
 
         static void Error(BinaryWriter w, string text)
         {
-            const string server = "SqlServerStub";
             w.Write((byte)0xAA);
-            w.Write((ushort)(14 + 2 * text.Length + 2 * server.Length));
+            w.Write((ushort)(14 + 2 * text.Length + 2 * ServerName.Length));
             w.Write(50000);
             w.Write((byte)1);
             w.Write((byte)16);
             w.Write((ushort)text.Length);
             w.Write(Encoding.Unicode.GetBytes(text));
-            BVarChar(w, server);
+            BVarChar(w, ServerName);
             w.Write((byte)0);
             w.Write(0);
         }
