@@ -2,7 +2,7 @@
 -- SMSNetworkConfigStorage uses. SetKeyValue only updates rows, so every key starts here empty.
 create table ConfigInfo (
     cName nvarchar(30) not null,
-    cValue nvarchar(100) null,
+    cValue nvarchar(4000) null,
     cType nvarchar(20) null
 );
 

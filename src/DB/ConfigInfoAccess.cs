@@ -25,9 +25,10 @@ namespace Melverel.MB.Common.DB
             }
             else
             {
+                SqlConnection cn = null;
                 try
                 {
-                    SqlConnection cn = DBConnectionFactory.GetConnection();
+                    cn = DBConnectionFactory.GetConnection();
                     SqlCommand cmd = cn.CreateCommand();
                     // "top 1" means that if duplicate names exist, only one row is used, and which
                     // one is not fixed.
@@ -69,12 +70,19 @@ namespace Melverel.MB.Common.DB
                     keyValue = null;
                     keyType = null;
                 }
+                finally
+                {
+                    if (null != cn)
+                    {
+                        cn.Close();
+                    }
+                }
             }
         }
 
         /// <summary>
         /// Updates an existing row only; a name with no row changes nothing because no insert is
-        /// done. Database errors are swallowed.
+        /// done. A database error is thrown to the caller.
         /// </summary>
         public static void SetKeyValue(string keyName, EncryptMethod encryptMethod, string keyValue, string keyType)
         {
@@ -102,15 +110,16 @@ namespace Melverel.MB.Common.DB
                 return;
             }
 
+            SqlConnection cn = null;
             try
             {
-                SqlConnection cn = DBConnectionFactory.GetConnection();
+                cn = DBConnectionFactory.GetConnection();
                 cn.Open();
                 SqlCommand cmd = cn.CreateCommand();
                 cmd.CommandText = @"update ConfigInfo set cValue=@keyValue, cType=@keyType where cName=@keyName";
-                // Parameter sizes are fixed at 100, 20 and 30 characters. A Base64 value grows by
-                // about a third, so a 75-character password already needs 100.
-                cmd.Parameters.Add("@keyValue", SqlDbType.NVarChar, 100);
+                // The value's size follows its length, so a long Base64 value is not cut; the type
+                // and name sizes are fixed at 20 and 30 characters.
+                cmd.Parameters.Add("@keyValue", SqlDbType.NVarChar);
                 cmd.Parameters.Add("@keyType", SqlDbType.NVarChar, 20);
                 cmd.Parameters.Add("@keyName", SqlDbType.NVarChar, 30);
                 cmd.Parameters["@keyValue"].Value = keyValue;
@@ -123,6 +132,14 @@ namespace Melverel.MB.Common.DB
             {
                 keyValue = null;
                 keyType = null;
+                throw;
+            }
+            finally
+            {
+                if (null != cn)
+                {
+                    cn.Close();
+                }
             }
         }
     }
