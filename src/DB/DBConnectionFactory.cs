@@ -1,3 +1,5 @@
+using System.Text;
+using System.Data.Common;
 using System.Data.SqlClient;
 
 namespace Melverel.MB.Common.DB
@@ -31,15 +33,16 @@ namespace Melverel.MB.Common.DB
                 dbInfo = DBUtility.OpenDBInfo();
             }
             
-            // Values are placed unquoted, so a ';' in the password splits the connection string.
+            // Values are quoted where they need it, so a ';' or a quote stays inside the password.
             // The timeout is fixed at 10 seconds.
-            string connString = "server=" + dbInfo.DatabaseHostName
-                + ";database=" + dbInfo.DatabaseName
-                + ";uid=" + dbInfo.UserName
-                + ";pwd=" + dbInfo.Password
-                + ";Connection Timeout=10;";
+            StringBuilder connString = new StringBuilder();
+            DbConnectionStringBuilder.AppendKeyValuePair(connString, "server", dbInfo.DatabaseHostName);
+            DbConnectionStringBuilder.AppendKeyValuePair(connString, "database", dbInfo.DatabaseName);
+            DbConnectionStringBuilder.AppendKeyValuePair(connString, "uid", dbInfo.UserName);
+            DbConnectionStringBuilder.AppendKeyValuePair(connString, "pwd", dbInfo.Password);
+            connString.Append(";Connection Timeout=10;");
 
-            return connString;
+            return connString.ToString();
         }
     }
 }
