@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Xml;
 using System.IO;
+using System.Security;
 using Microsoft.Win32;
 
 namespace Melverel.MB.Common.DB
@@ -73,8 +74,8 @@ namespace Melverel.MB.Common.DB
 
         /// <summary>
         /// The config folder is created relative to the working directory even when path points
-        /// elsewhere. Values are concatenated without XML escaping, so a '&lt;' or '&amp;' in a
-        /// password yields a file that OpenDBInfoFromXML cannot parse.
+        /// elsewhere. Values are XML-escaped, so a '&lt;' or '&amp;' in a password reads back as
+        /// it was.
         /// </summary>
         public static void SaveDBInfoXML(DBInfo dbInfo, string path)
         {
@@ -100,10 +101,10 @@ namespace Melverel.MB.Common.DB
             writeStream.WriteLine("   <database>");
             // The type is always written as MsSqlServer, whatever DatabaseType holds.
             writeStream.WriteLine("      <databaseType>MsSqlServer</databaseType>");
-            writeStream.WriteLine("      <databaseHostName>" + dbInfo.DatabaseHostName + "</databaseHostName>");
-            writeStream.WriteLine("      <databaseName>" + dbInfo.DatabaseName + "</databaseName>");
-            writeStream.WriteLine("      <userName>" + dbInfo.UserName + "</userName>");
-            writeStream.WriteLine("      <password>" + dbInfo.Password + "</password>");
+            writeStream.WriteLine("      <databaseHostName>" + SecurityElement.Escape(dbInfo.DatabaseHostName) + "</databaseHostName>");
+            writeStream.WriteLine("      <databaseName>" + SecurityElement.Escape(dbInfo.DatabaseName) + "</databaseName>");
+            writeStream.WriteLine("      <userName>" + SecurityElement.Escape(dbInfo.UserName) + "</userName>");
+            writeStream.WriteLine("      <password>" + SecurityElement.Escape(dbInfo.Password) + "</password>");
             writeStream.WriteLine("   </database>");
             writeStream.WriteLine("</config>");
             writeStream.Close();
