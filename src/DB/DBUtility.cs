@@ -42,7 +42,7 @@ namespace Melverel.MB.Common.DB
         /// <summary>
         /// Writes database, pagesize, source, user and userpwd under HKLM, creating the key if it
         /// is absent. Provider and MaxConnection are not saved. Write access to HKLM is required. A
-        /// null property value makes SetValue throw.
+        /// null property value makes SetValue throw; the key is closed all the same.
         /// </summary>
         public static void SaveDBInfoRegistry(DBInfo dbInfo, string path)
         {
@@ -56,20 +56,31 @@ namespace Melverel.MB.Common.DB
             if (null == parentKey)
             {
                 RegistryKey pre = Registry.LocalMachine;
-                pre.CreateSubKey(path);
+                pre.CreateSubKey(path).Close();
                 pre = pre.OpenSubKey(path, true);
+                pre.Close();
+            }
+            else
+            {
+                parentKey.Close();
             }
 
             // Reopens the key for writing, so both the existing-key and the new-key paths reach
             // the same handle.
             parentKey = Registry.LocalMachine;
             parentKey = parentKey.OpenSubKey(path, true);
-            parentKey.SetValue("database", dbInfo.DatabaseName, RegistryValueKind.String);
-            parentKey.SetValue("pagesize", dbInfo.PageSize, RegistryValueKind.String);
-            parentKey.SetValue("source", dbInfo.DatabaseHostName, RegistryValueKind.String);
-            parentKey.SetValue("user", dbInfo.UserName, RegistryValueKind.String);
-            parentKey.SetValue("userpwd", dbInfo.Password, RegistryValueKind.String);
-            parentKey.Close();
+            try
+            {
+                parentKey.SetValue("database", dbInfo.DatabaseName, RegistryValueKind.String);
+                parentKey.SetValue("pagesize", dbInfo.PageSize, RegistryValueKind.String);
+                parentKey.SetValue("source", dbInfo.DatabaseHostName, RegistryValueKind.String);
+                parentKey.SetValue("user", dbInfo.UserName, RegistryValueKind.String);
+                parentKey.SetValue("userpwd", dbInfo.Password, RegistryValueKind.String);
+            }
+            finally
+            {
+                parentKey.Close();
+            }
         }
 
         /// <summary>

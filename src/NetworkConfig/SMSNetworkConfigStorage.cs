@@ -471,6 +471,10 @@ namespace Melverel.MB.Common.NetworkConfig
             {
                 return null;
             }
+            finally
+            {
+                parentKey.Close();
+            }
         }
     }
 
