@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 using System.Data;
 using System.Data.SqlClient;
 using Melverel.MB.Common.Security;
@@ -63,9 +62,8 @@ namespace Melverel.MB.Common.DB
                         keyType = null;
                     }
                     sdr.Close();
-                    cn.Close();
                 }
-                catch (Exception  e)
+                catch (Exception)
                 {
                     keyValue = null;
                     keyType = null;
@@ -94,7 +92,7 @@ namespace Melverel.MB.Common.DB
             if (string.IsNullOrEmpty(keyType))
             {
                 // An empty type is stored as "String".
-                keyType = "String";
+                keyType = KeyType.STRING;
             }
 
             if (EncryptMethod.None == encryptMethod)
@@ -126,13 +124,6 @@ namespace Melverel.MB.Common.DB
                 cmd.Parameters["@keyType"].Value = keyType;
                 cmd.Parameters["@keyName"].Value = keyName;
                 cmd.ExecuteNonQuery();
-                cn.Close();
-            }
-            catch (Exception e)
-            {
-                keyValue = null;
-                keyType = null;
-                throw;
             }
             finally
             {
