@@ -51,14 +51,10 @@ namespace Melverel.MB.Common.DB
                 path = defaultRegistryPath;
             }
 
-            RegistryKey parentKey = Registry.LocalMachine;
-            parentKey = parentKey.OpenSubKey(path, true);
+            RegistryKey parentKey = Registry.LocalMachine.OpenSubKey(path, true);
             if (null == parentKey)
             {
-                RegistryKey pre = Registry.LocalMachine;
-                pre.CreateSubKey(path).Close();
-                pre = pre.OpenSubKey(path, true);
-                pre.Close();
+                Registry.LocalMachine.CreateSubKey(path).Close();
             }
             else
             {
@@ -67,8 +63,7 @@ namespace Melverel.MB.Common.DB
 
             // Reopens the key for writing, so both the existing-key and the new-key paths reach
             // the same handle.
-            parentKey = Registry.LocalMachine;
-            parentKey = parentKey.OpenSubKey(path, true);
+            parentKey = Registry.LocalMachine.OpenSubKey(path, true);
             try
             {
                 parentKey.SetValue("database", dbInfo.DatabaseName, RegistryValueKind.String);
@@ -144,8 +139,7 @@ namespace Melverel.MB.Common.DB
                 path = defaultRegistryPath;
             }
 
-            RegistryKey parentKey = Registry.LocalMachine;
-            parentKey = parentKey.OpenSubKey(path, false);
+            RegistryKey parentKey = Registry.LocalMachine.OpenSubKey(path, false);
             if (parentKey != null)
             {
                 dbInfo = new DBInfo();
@@ -156,9 +150,6 @@ namespace Melverel.MB.Common.DB
                 dbInfo.Provider = (string)parentKey.GetValue("provider");
                 dbInfo.PageSize = (string)parentKey.GetValue("pagesize");
                 parentKey.Close();
-            }
-            else
-            {
             }
             return dbInfo;
         }
