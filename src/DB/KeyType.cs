@@ -1,5 +1,3 @@
-using System;
-
 namespace Melverel.MB.Common.DB
 {
     /// <summary>

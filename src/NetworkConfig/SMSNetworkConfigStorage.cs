@@ -452,10 +452,9 @@ namespace Melverel.MB.Common.NetworkConfig
         /// <returns></returns>
         private static string getConfigFileDirectoryPath()
         {
-            RegistryKey parentKey = Registry.LocalMachine;
             string configFilePath = null;
             string configFileDirPath = null;
-            parentKey = parentKey.OpenSubKey(installLocationRegistryPath, false);
+            RegistryKey parentKey = Registry.LocalMachine.OpenSubKey(installLocationRegistryPath, false);
             if (null == parentKey)
             {
                 return null;
@@ -467,7 +466,7 @@ namespace Melverel.MB.Common.NetworkConfig
                 configFilePath = configFileDirPath + "\\" + ufMobileSubFolderName;
                 return configFilePath;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return null;
             }
