@@ -185,69 +185,69 @@ namespace Melverel.MB.Common.NetworkConfig
             // The file is read and written as GB2312, the same code page EncryptUtils uses.
             StreamReader readStream = new StreamReader(path, System.Text.Encoding.GetEncoding("GB2312"));
             string readLine = null;
-            char[] splitor = { '=' };
-            string[] readSplitChars;
+            char[] separator = { '=' };
+            string[] readSplitParts;
             while (null != (readLine = readStream.ReadLine()))
             {
                 try
                 {
-                    readSplitChars = readLine.Split(splitor);
+                    readSplitParts = readLine.Split(separator);
                     // Skips empty lines, lines starting with '#', and lines with no '=', such as
                     // the "[SERVER]" section headers. Key names are matched without regard to case
                     // and without trimming.
-                    if (!string.IsNullOrEmpty(readLine) && !readLine.Substring(0, 1).Equals("#") && readSplitChars.Length > 1)
+                    if (!string.IsNullOrEmpty(readLine) && !readLine.Substring(0, 1).Equals("#") && readSplitParts.Length > 1)
                     {
                         // 服务器部分 WWW
-                        if ("URL".Equals(readSplitChars[0], StringComparison.OrdinalIgnoreCase))
+                        if ("URL".Equals(readSplitParts[0], StringComparison.OrdinalIgnoreCase))
                         {
-                            configInfo.ServiceURL = combineArrayElement(readSplitChars);
+                            configInfo.ServiceURL = combineArrayElement(readSplitParts);
                         }
-                        else if ("CompanyID".Equals(readSplitChars[0], StringComparison.OrdinalIgnoreCase))
+                        else if ("CompanyID".Equals(readSplitParts[0], StringComparison.OrdinalIgnoreCase))
                         {
-                            configInfo.CompanyID = combineArrayElement(readSplitChars);
+                            configInfo.CompanyID = combineArrayElement(readSplitParts);
                         }
-                        else if ("UID".Equals(readSplitChars[0], StringComparison.OrdinalIgnoreCase))
+                        else if ("UID".Equals(readSplitParts[0], StringComparison.OrdinalIgnoreCase))
                         {
-                            configInfo.UserID = combineArrayElement(readSplitChars);
+                            configInfo.UserID = combineArrayElement(readSplitParts);
                         }
-                        else if ("PWD".Equals(readSplitChars[0], StringComparison.OrdinalIgnoreCase))
+                        else if ("PWD".Equals(readSplitParts[0], StringComparison.OrdinalIgnoreCase))
                         {
                             // Passwords are stored as Base64 in the file. A value that is not
                             // valid Base64 throws here and is caught below, so the field keeps its
                             // "" default.
-                            configInfo.Password = EncryptUtils.DecodeBase64(combineArrayElement(readSplitChars));
+                            configInfo.Password = EncryptUtils.DecodeBase64(combineArrayElement(readSplitParts));
                         }
 
                         #region 代理部分
-                        else if ("UseAgent".Equals(readSplitChars[0], StringComparison.OrdinalIgnoreCase))
+                        else if ("UseAgent".Equals(readSplitParts[0], StringComparison.OrdinalIgnoreCase))
                         {
-                            configInfo.UseAgent = combineArrayElement(readSplitChars);
+                            configInfo.UseAgent = combineArrayElement(readSplitParts);
                         }
-                        else if ("AgentIP".Equals(readSplitChars[0], StringComparison.OrdinalIgnoreCase))
+                        else if ("AgentIP".Equals(readSplitParts[0], StringComparison.OrdinalIgnoreCase))
                         {
-                            configInfo.AgentIP = combineArrayElement(readSplitChars);
+                            configInfo.AgentIP = combineArrayElement(readSplitParts);
                         }
-                        else if ("AgentPort".Equals(readSplitChars[0], StringComparison.OrdinalIgnoreCase))
+                        else if ("AgentPort".Equals(readSplitParts[0], StringComparison.OrdinalIgnoreCase))
                         {
-                            configInfo.AgentPort = combineArrayElement(readSplitChars);
+                            configInfo.AgentPort = combineArrayElement(readSplitParts);
                         }
-                        else if ("AgentUID".Equals(readSplitChars[0], StringComparison.OrdinalIgnoreCase))
+                        else if ("AgentUID".Equals(readSplitParts[0], StringComparison.OrdinalIgnoreCase))
                         {
-                            configInfo.AgentUserID = combineArrayElement(readSplitChars);
+                            configInfo.AgentUserID = combineArrayElement(readSplitParts);
                         }
-                        else if ("AgentPWD".Equals(readSplitChars[0], StringComparison.OrdinalIgnoreCase))
+                        else if ("AgentPWD".Equals(readSplitParts[0], StringComparison.OrdinalIgnoreCase))
                         {
-                            configInfo.AgentPassword = EncryptUtils.DecodeBase64(combineArrayElement(readSplitChars));
+                            configInfo.AgentPassword = EncryptUtils.DecodeBase64(combineArrayElement(readSplitParts));
                         }
                         #endregion
                         #region 写日志记录
-                        else if ("SliceSpan".Equals(readSplitChars[0], StringComparison.OrdinalIgnoreCase))
+                        else if ("SliceSpan".Equals(readSplitParts[0], StringComparison.OrdinalIgnoreCase))
                         {
-                            configInfo.SliceSpan = combineArrayElement(readSplitChars);
+                            configInfo.SliceSpan = combineArrayElement(readSplitParts);
                         }
-                        else if ("WriteLog".Equals(readSplitChars[0], StringComparison.OrdinalIgnoreCase))
+                        else if ("WriteLog".Equals(readSplitParts[0], StringComparison.OrdinalIgnoreCase))
                         {
-                            configInfo.WriteLog = combineArrayElement(readSplitChars);
+                            configInfo.WriteLog = combineArrayElement(readSplitParts);
                         }
                         #endregion
                     }
@@ -318,17 +318,17 @@ namespace Melverel.MB.Common.NetworkConfig
             // not wrapped in the storage exception.
             StreamReader readStream = new StreamReader(path, System.Text.Encoding.GetEncoding("GB2312"));
             string readLine = null;
-            char[] splitor = { '=' };
-            string[] readSplitChars;
+            char[] separator = { '=' };
+            string[] readSplitParts;
             ArrayList remain = new ArrayList();
             while (null != (readLine = readStream.ReadLine()))
             {
                 Entry entry = new Entry();
-                readSplitChars = readLine.Split(splitor);
-                if (!string.IsNullOrEmpty(readLine) && !readLine.Substring(0, 1).Equals("#") && readSplitChars.Length > 1)
+                readSplitParts = readLine.Split(separator);
+                if (!string.IsNullOrEmpty(readLine) && !readLine.Substring(0, 1).Equals("#") && readSplitParts.Length > 1)
                 {
-                    entry.EntryName = readSplitChars[0];
-                    entry.EntryValue = combineArrayElement(readSplitChars);
+                    entry.EntryName = readSplitParts[0];
+                    entry.EntryValue = combineArrayElement(readSplitParts);
                 }
                 else
                 {
